@@ -34,7 +34,7 @@ namespace BatteryAnalyzer
             // nothing has to be undone.
             if (!first.Found)
             {
-                Program.PrintNoBattery(o, first.Notes, jsonMode: false);
+                Program.PrintNoBattery(o, first.Notes, verbose: false);
                 return ExitCodes.NoData;
             }
 
