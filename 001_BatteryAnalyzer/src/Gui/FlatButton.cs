@@ -148,6 +148,11 @@ namespace BatteryAnalyzer.Gui
             base.OnKeyUp(e);
         }
 
+        // Cards paint text beside their buttons (the command beside Copy, the link beside Find),
+        // so a button that moves or resizes repaints its parent, not only the uncovered strip.
+        protected override void OnLocationChanged(EventArgs e) { base.OnLocationChanged(e); if (Parent != null) Parent.Invalidate(); }
+        protected override void OnSizeChanged(EventArgs e) { base.OnSizeChanged(e); if (Parent != null) Parent.Invalidate(); }
+
         protected override void OnEnabledChanged(EventArgs e) { base.OnEnabledChanged(e); Invalidate(); }
         protected override void OnGotFocus(EventArgs e) { base.OnGotFocus(e); Invalidate(); }
         protected override void OnLostFocus(EventArgs e) { base.OnLostFocus(e); Invalidate(); }

@@ -25,7 +25,9 @@ namespace BatteryAnalyzer.Gui
             AppTitle = Make(Sans, 19f, FontStyle.Bold);
             Big = Make(Sans, 30f, FontStyle.Bold);
             Huge = Make(Sans, 34f, FontStyle.Bold);
-            Mono = Make(MonoFamily, 13f, FontStyle.Regular);
+            // The stand-in monospace fonts run wider than Consolas, so they get a smaller size
+            // and the powercfg command still fits its box.
+            Mono = Make(MonoFamily, MonoFamily == "Consolas" ? 13f : 12f, FontStyle.Regular);
         }
 
         public int Dpi { get; private set; }
