@@ -1,0 +1,98 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Web.Script.Serialization;
+using Xunit;
+
+namespace BatteryAnalyzer.Tests {
+    // The console program's jobs, run as a user runs them.
+    public class CliTests {
+        [Fact]
+        public void HelpAndVersion() {
+            foreach (string flag in new[] { "--help", "-h", "/?" }) {
+                Cli c = Cli.Run(flag);
+                Assert.Equal(0, c.ExitCode);
+                Assert.Contains("--report <file>", c.Out);
+                Assert.Contains("Exit codes:", c.Out);
+            }
+            Assert.Equal(Program.Banner, Cli.Run("--version").Out.Trim());
+        }
+
+        [Fact]
+        public void BadArgumentsExitTwoWithTheHint() {
+            foreach (string args in new[] { "--bogus", "--watch abc", "--report", "--api-base notaurl" }) {
+                Cli c = Cli.Run(args);
+                Assert.Equal(2, c.ExitCode);
+                Assert.Contains("--help\" to see all options", c.Err);
+            }
+        }
+
+        [Fact]
+        public void DemoPrintsEverySection() {
+            Cli c = Cli.Run("--demo --offline");
+            Assert.Equal(0, c.ExitCode);
+            foreach (string part in new[] { "── Battery", "── Health", "── Live status", "── Runtime estimates", "── Capacity history",
+                "── Recommendation", "── Replacement batteries", "01AV431", "77.5%", "WORN", "(simulated values for the demo)",
+                "Time to empty         3 h 26 min", " 80%", "Health reaches 65%    ~", "Online lookup disabled (--offline)." }) {
+                Assert.Contains(part, c.Out);
+            }
+        }
+
+        [Fact]
+        public void ReportOfEachFormat() {
+            string html = Cli.TempFile("battery-report.html", ReportParserTests.Html);
+            Cli c = Cli.Run("--offline --verbose --report \"" + html + "\"");
+            Assert.Equal(0, c.ExitCode);
+            Assert.Contains("(powercfg battery report, HTML)", c.Out);
+            Assert.Contains("REPLACE SOON", c.Out);
+            Assert.Contains("Parser details: powercfg HTML", c.Out);
+        }
+
+        [Fact]
+        public void ReportProblemsExitThreeAndDesktopReportsExitOne() {
+            string folder = Path.GetDirectoryName(Cli.TempFile("x.txt", "x"));
+            Cli missing = Cli.Run("--report \"" + Path.Combine(folder, "none.xml") + "\"");
+            Assert.Equal(3, missing.ExitCode);
+            Assert.Contains("could not be found", missing.Err);
+            Cli damaged = Cli.Run("--verbose --report \"" + Cli.TempFile("r.xml", "<BatteryReport><Batteries><Battery><Id>X") + "\"");
+            Assert.Equal(3, damaged.ExitCode);
+            Assert.Contains("damaged or incomplete", damaged.Err);
+            Assert.Contains("Details: XML error", damaged.Err);
+            Cli desktop = Cli.Run("--report \"" + Cli.TempFile("r.xml", "<BatteryReport><Batteries/></BatteryReport>") + "\"");
+            Assert.Equal(1, desktop.ExitCode);
+            Assert.Contains("no battery data", desktop.Err);
+        }
+
+        [Fact]
+        public void JsonDocumentsOfAnAnalysisAndOfAnError() {
+            string page = Path.Combine(Path.GetDirectoryName(Cli.TempFile("x.txt", "x")), "out.html");
+            Cli c = Cli.Run("--demo --offline --json --html \"" + page + "\"");
+            Assert.Equal(0, c.ExitCode);
+            var doc = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(c.Out);
+            Assert.Equal(77.5m, doc["health_percent"]);
+            Assert.Equal("Worn", doc["status"]);
+            Assert.Equal(206, ((Dictionary<string, object>)doc["live"])["time_to_empty_minutes"]);
+            Assert.Equal("offline", ((Dictionary<string, object>)doc["online"])["status"]);
+            Assert.Contains("HTML report saved: " + page, c.Err);
+
+            Cli error = Cli.Run("--json --report /no/such/report.xml");
+            Assert.Equal(3, error.ExitCode);
+            var err = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(error.Out);
+            Assert.Equal("report_unreadable", err["result"]);
+            Assert.Equal("not_found", err["error"]);
+            Assert.False(err.ContainsKey("details"));
+        }
+
+        [Fact]
+        public void HtmlReportIsSavedAndSummarized() {
+            string page = Path.Combine(Path.GetDirectoryName(Cli.TempFile("x.txt", "x")), "sub", "report.html");
+            Cli c = Cli.Run("--demo --offline --html \"" + page + "\"");
+            Assert.Equal(0, c.ExitCode);
+            Assert.Contains("Battery 01AV431: health 77.5% (Worn), 412 cycles", c.Out);
+            Assert.Contains("HTML report saved: " + page, c.Out);
+            string html = File.ReadAllText(page);
+            foreach (string part in new[] { "<h2>Capacity history</h2>", "<h2>Runtime estimates</h2>", "Battery health 77.5%", "Online lookup was disabled" }) {
+                Assert.Contains(part, html);
+            }
+        }
+    }
+}
