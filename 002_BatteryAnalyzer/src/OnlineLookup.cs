@@ -18,7 +18,7 @@ namespace BatteryAnalyzer {
     //     "search_url", "guide_url" }
     // "laptop" and "part" may be null; all links come from the service.
     internal static class OnlineLookup {
-        public const string ApiPath = "api/battery-lookup";
+        private const string ApiPath = "api/battery-lookup";
         // Long enough for a slow mobile connection, short enough that the report is not held up.
         private const int TimeoutMs = 8000;
 
@@ -76,7 +76,7 @@ namespace BatteryAnalyzer {
             }
         }
 
-        internal static Uri LookupUri(Uri api, string partNumber, string manufacturer, long? designMWh, string laptopModel, string laptopName) {
+        private static Uri LookupUri(Uri api, string partNumber, string manufacturer, long? designMWh, string laptopModel, string laptopName) {
             StringBuilder q = new StringBuilder();
             AddParam(q, "part", partNumber);
             AddParam(q, "maker", manufacturer);
