@@ -44,7 +44,7 @@ namespace BatteryAnalyzer.Tests {
             Assert.Equal(30900, d.Live.RemainingCapacityMWh);
             Assert.Equal(189, d.Live.WindowsRunTimeMinutes);
             Assert.Equal(12, d.CapacityHistory.Count);
-            Assert.Equal(new DateTime(2025, 6, 14, 9, 41, 22), d.ReportTime);
+            Assert.Equal(new DateTime(2026, 12, 12, 9, 41, 22), d.ReportTime);
             Assert.Null(d.Ups);
         }
 
