@@ -2,6 +2,11 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using Xunit;
+
+// The live tests change PATH and the stand-ins' variables of this process, which the programs the
+// other tests start would inherit: so the test classes run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace BatteryAnalyzer.Tests {
     // Runs a built program as its users do (under Mono off Windows) and keeps what it printed.

@@ -1,4 +1,9 @@
 extern alias gui;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 using Gui = gui::BatteryAnalyzer.Gui;
 using Model = gui::BatteryAnalyzer;
@@ -27,6 +32,36 @@ namespace BatteryAnalyzer.Tests {
                 r.Warnings.Clear();
                 notice.SetData(r);
                 Assert.False(notice.HasContent);
+            }
+        }
+
+        [Fact]
+        public void WindowStartsOnTheDemoDashboardOrOnTheReportProblem() {
+            Assert.True(Shown<Gui.GaugeCard>("--demo", "--offline"));
+            Assert.True(Shown<Gui.MessageCard>("--report", "/no/such/battery-report.xml"));
+        }
+
+        // Starts the window as its Main does and waits until a card of the kind is visible.
+        private static bool Shown<T>(params string[] args) where T : Control {
+            Model.Options options;
+            string error;
+            Assert.True(Model.Options.TryParse(args, out options, out error));
+            using (Gui.MainForm form = new Gui.MainForm(options)) {
+                form.Show();
+                DateTime until = DateTime.Now.AddSeconds(20);
+                while (DateTime.Now < until) {
+                    Application.DoEvents();
+                    if (All(form).OfType<T>().Any(c => c.Visible && c.Height > 0)) return true;
+                    Thread.Sleep(20);
+                }
+                return false;
+            }
+        }
+
+        private static IEnumerable<Control> All(Control parent) {
+            foreach (Control c in parent.Controls) {
+                yield return c;
+                foreach (Control child in All(c)) yield return child;
             }
         }
     }
