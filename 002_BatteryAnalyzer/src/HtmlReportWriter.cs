@@ -489,7 +489,7 @@ footer a { color: var(--muted); }
         /// Rounds a raw step up to 1, 2, 5 or 10 times a power of ten: 3.5 gives 5 and 0.23 gives
         /// 0.5. A zero, negative or NaN input returns 1 so the gridline loop always advances.
         /// </summary>
-        private static double NiceStep(double raw) {
+        internal static double NiceStep(double raw) {
             if (raw <= 0 || double.IsNaN(raw)) return 1;
             double pow = Math.Pow(10, Math.Floor(Math.Log10(raw)));
             double f = raw / pow;
