@@ -26,6 +26,7 @@ namespace BatteryAnalyzer.Tests {
 
         [Fact]
         public void CollectsTheExampleLaptop() {
+            DateTime before = DateTime.Now;
             BatteryData d = LiveCollector.Collect();
             Assert.Equal("live", d.Mode);
             Assert.Equal(new[] { "WMI", "powercfg battery report" }, d.Sources);
@@ -44,7 +45,8 @@ namespace BatteryAnalyzer.Tests {
             Assert.Equal(30900, d.Live.RemainingCapacityMWh);
             Assert.Equal(189, d.Live.WindowsRunTimeMinutes);
             Assert.Equal(12, d.CapacityHistory.Count);
-            Assert.Equal(new DateTime(2026, 12, 12, 9, 41, 22), d.ReportTime);
+            // The time of the reading, not the battery report's own date.
+            Assert.InRange(d.ReportTime.Value, before, DateTime.Now);
             Assert.Null(d.Ups);
         }
 
