@@ -26,6 +26,8 @@ namespace BatteryAnalyzer.Gui
         {
             SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint |
                      ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
+            // A second click within the double-click time comes as DoubleClick; a button clicks on every click.
+            DoubleClick += delegate { OnClick(EventArgs.Empty); };
             this.theme = theme;
             this.kind = kind;
             this.glyph = glyph;
