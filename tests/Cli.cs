@@ -24,6 +24,18 @@ namespace BatteryAnalyzer.Tests {
         }
 
         public static Cli Run(string args, string environment = null) {
+            using (Process p = Start(args, environment)) {
+                var err = p.StandardError.ReadToEndAsync();
+                Cli c = new Cli { Out = p.StandardOutput.ReadToEnd() };
+                p.WaitForExit();
+                c.Err = err.Result;
+                c.ExitCode = p.ExitCode;
+                return c;
+            }
+        }
+
+        // Starts the program with its output redirected, for a test that reads it while it runs.
+        public static Process Start(string args, string environment = null) {
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BatteryAnalyzerCli.exe");
             bool windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
             ProcessStartInfo psi = new ProcessStartInfo(windows ? exe : "mono", windows ? args : "\"" + exe + "\" " + args) {
@@ -39,14 +51,7 @@ namespace BatteryAnalyzer.Tests {
                     psi.EnvironmentVariables[pair.Substring(0, eq)] = pair.Substring(eq + 1);
                 }
             }
-            using (Process p = Process.Start(psi)) {
-                var err = p.StandardError.ReadToEndAsync();
-                Cli c = new Cli { Out = p.StandardOutput.ReadToEnd() };
-                p.WaitForExit();
-                c.Err = err.Result;
-                c.ExitCode = p.ExitCode;
-                return c;
-            }
+            return Process.Start(psi);
         }
 
         // A report file with the given text in a fresh temporary folder.

@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Web.Script.Serialization;
 using Xunit;
@@ -80,6 +82,33 @@ namespace BatteryAnalyzer.Tests {
             Assert.Equal("report_unreadable", err["result"]);
             Assert.Equal("not_found", err["error"]);
             Assert.False(err.ContainsKey("details"));
+        }
+
+        [Fact]
+        public void WatchFollowsTheChargeAndStopsOnADesktop() {
+            string wmi = Cli.TempFile("laptop.txt", File.ReadAllText(Path.Combine(Cli.RepoRoot, "stubs", "wmi", "laptop.txt")));
+            using (Process watch = Cli.Start("--watch 1", "STUB_WMI_FILE=" + wmi)) {
+                try {
+                    // Redirected, the monitor appends one line per refresh.
+                    Assert.Contains("charge 67%", LineWith(watch, "  charge "));
+                    File.WriteAllText(wmi, File.ReadAllText(wmi).Replace("EstimatedChargeRemaining = 67", "EstimatedChargeRemaining = 41"));
+                    Assert.NotNull(LineWith(watch, "charge 41%"));
+                } finally {
+                    watch.Kill();
+                }
+            }
+            Cli desktop = Cli.Run("--watch", "STUB_WMI_FILE=" + Path.Combine(Cli.RepoRoot, "stubs", "wmi", "desktop.txt"));
+            Assert.Equal(1, desktop.ExitCode);
+            Assert.Contains("No battery in this PC", desktop.Out);
+        }
+
+        // The next line of the running program's output that holds the text, or null after 20 s.
+        private static string LineWith(Process p, string text) {
+            for (DateTime until = DateTime.Now.AddSeconds(20); DateTime.Now < until; ) {
+                string line = p.StandardOutput.ReadLine();
+                if (line == null || line.Contains(text)) return line;
+            }
+            return null;
         }
 
         [Fact]
