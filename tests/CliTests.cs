@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
+using System.Threading;
 using System.Web.Script.Serialization;
 using Xunit;
 
@@ -97,9 +99,29 @@ namespace BatteryAnalyzer.Tests {
                     watch.Kill();
                 }
             }
+            // In a terminal of 10 rows whose prompt sits at the bottom, the block is still redrawn
+            // in place and not repeated down the screen.
+            Tmux("new-session -d -s watch -x 80 -y 10 \"seq 20; STUB_WMI_FILE='" + wmi + "' mono '"
+                + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BatteryAnalyzerCli.exe") + "' --watch 1; sleep 60\"");
+            try {
+                for (int i = 0; i < 200 && !Tmux("capture-pane -p -t watch").Contains("Updated"); i++) Thread.Sleep(100);
+                Thread.Sleep(2500);
+                Assert.Single(Regex.Matches(Tmux("capture-pane -p -S - -t watch"), "Updated"));
+            } finally {
+                Tmux("kill-session -t watch");
+            }
             Cli desktop = Cli.Run("--watch", "STUB_WMI_FILE=" + Path.Combine(Cli.RepoRoot, "stubs", "wmi", "desktop.txt"));
             Assert.Equal(1, desktop.ExitCode);
             Assert.Contains("No battery in this PC", desktop.Out);
+        }
+
+        // What tmux, on a server of the tests' own, printed for the command.
+        private static string Tmux(string args) {
+            using (Process p = Process.Start(new ProcessStartInfo("tmux", "-L ba-tests " + args) { UseShellExecute = false, RedirectStandardOutput = true })) {
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return output;
+            }
         }
 
         // The next line of the running program's output that holds the text, or null after 20 s.

@@ -57,9 +57,12 @@ namespace BatteryAnalyzer
                 {
                     try
                     {
-                        // Captured after the banner, so every redraw starts at the same row just
-                        // below the header.
-                        top = Sys::Console.CursorTop;
+                        // The block's rows are written once and the row is captured above them, so
+                        // every redraw starts at the same row just below the header. Near the
+                        // bottom of the buffer those rows scroll it now, not at each redraw.
+                        int rows = BuildLines(first).Count;
+                        for (int i = 0; i < rows; i++) o.Line();
+                        top = Sys::Console.CursorTop - rows;
                         Sys::Console.CursorVisible = false;
                         cursorHidden = true;
                     }
