@@ -336,13 +336,13 @@ footer a { color: var(--muted); }
                 r.History.Count, Fmt.Date(first.Start), Fmt.Date(last.End), Fmt.Wh(first.FullMWh), "→", Fmt.Wh(last.FullMWh)))).Append("</p>\n");
 
             sb.Append("<div class=\"chart\">");
-            AppendHistoryChart(sb, r);
+            bool projected = AppendHistoryChart(sb, r);
             // The legend colours reuse the stroke constants the chart draws with.
             sb.Append("</div>\n<div class=\"legend\"><span><i style=\"background:").Append(Indigo).Append("\"></i>Full-charge capacity</span>")
               .Append("<span><i style=\"background:").Append(Grey).Append("\"></i>Design capacity</span>")
               .Append("<span><i style=\"background:").Append(Amber).Append("\"></i>80% health</span>")
               .Append("<span><i style=\"background:").Append(Red).Append("\"></i>65% health</span>");
-            if (trend != null && trend.Available)
+            if (projected)
                 sb.Append("<span><i style=\"background:").Append(Green).Append("\"></i>Projection</span>");
             sb.Append("</div>\n");
 
@@ -379,8 +379,8 @@ footer a { color: var(--muted); }
             return p.Date != null && p.MonthsFromAnchor != null ? "projected, in about " + Fmt.Months(p.MonthsFromAnchor.Value) : p.Text;
         }
 
-        /// <summary>Inline SVG line chart: capacity over time, design/80%/65% guides, projection to 65% health.</summary>
-        private static void AppendHistoryChart(StringBuilder sb, AnalysisResult r) {
+        /// <summary>Inline SVG line chart: capacity over time, design/80%/65% guides, projection to 65% health; true when the projection is drawn.</summary>
+        private static bool AppendHistoryChart(StringBuilder sb, AnalysisResult r) {
             List<HistoryPoint> pts = r.History;
             DateTime t0 = pts[0].Date;
             DateTime xMax = pts[pts.Count - 1].Date;
@@ -478,6 +478,7 @@ footer a { color: var(--muted); }
                 sb.Append("<text x=\"").Append(N(X(td))).Append("\" y=\"").Append(N(h - 14)).Append("\" text-anchor=\"").Append(anchor).Append("\" font-size=\"11\" fill=\"#667085\">").Append(H(ld)).Append("</text>");
             }
             sb.Append("</svg>");
+            return proj != null;
         }
 
         private static void RefLine(StringBuilder sb, double y, double x1, double x2, string color, string label) {
