@@ -346,9 +346,9 @@ namespace BatteryAnalyzer.Gui
             string wearVal = tr.WearPerMonthPercent == null ? "n/a"
                 : tr.WearPerMonthPercent.Value > 0 ? Fmt.F("{0:0.00}%", tr.WearPerMonthPercent.Value) : "no decline";
             Stat(g, c.Left, y, colW, "AVG WEAR / MONTH", wearVal, Palette.Text, "of design capacity");
-            Stat(g, c.Left + colW, y, colW, "HEALTH 80%", Headline(tr.To80), tr.To80.AlreadyReached ? Palette.Amber : Palette.Text,
+            Stat(g, c.Left + colW, y, colW, "HEALTH 80%", Headline(tr.To80), tr.To80 != null && tr.To80.AlreadyReached ? Palette.Amber : Palette.Text,
                 Detail(tr.To80));
-            Stat(g, c.Left + colW * 2, y, colW, "HEALTH 65%", Headline(tr.To65), tr.To65.AlreadyReached ? Palette.Red : Palette.Text,
+            Stat(g, c.Left + colW * 2, y, colW, "HEALTH 65%", Headline(tr.To65), tr.To65 != null && tr.To65.AlreadyReached ? Palette.Red : Palette.Text,
                 Detail(tr.To65));
         }
 
