@@ -200,7 +200,9 @@ namespace BatteryAnalyzer.Gui
             header.SetTheme(theme);
             foreach (CardBase card in AllCards) card.SetTheme(theme);
             moreMenu.Font = theme.Body;
-            MinimumSize = new Size(theme.S(900), theme.S(640));
+            // Capped at the working area, as in OnLoad.
+            Rectangle wa = Screen.FromControl(this).WorkingArea;
+            MinimumSize = new Size(Math.Min(theme.S(900), wa.Width), Math.Min(theme.S(640), wa.Height));
             host.SetTheme(theme);
             // The old theme is disposed only after every control has switched to the new one, so
             // nothing keeps drawing with released fonts.
