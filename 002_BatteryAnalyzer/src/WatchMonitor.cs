@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
-using Sys = global::System;
 
 namespace BatteryAnalyzer
 {
@@ -40,10 +39,10 @@ namespace BatteryAnalyzer
 
             // The field is static, so a stop from an earlier run must be cleared here.
             stopRequested = false;
-            Sys::Console.CancelKeyPress += OnCancelKeyPress;
+            Console.CancelKeyPress += OnCancelKeyPress;
             // In-place redrawing needs a real console; redirected output gets one appended log
             // line per refresh instead.
-            bool repaint = !Sys::Console.IsOutputRedirected;
+            bool repaint = !Console.IsOutputRedirected;
             bool cursorHidden = false;
             int top = 0;
 
@@ -62,11 +61,11 @@ namespace BatteryAnalyzer
                         // bottom of the buffer those rows scroll it now, not at each redraw.
                         int rows = BuildLines(first).Count;
                         for (int i = 0; i < rows; i++) o.Line();
-                        top = Sys::Console.CursorTop - rows;
-                        Sys::Console.CursorVisible = false;
+                        top = Console.CursorTop - rows;
+                        Console.CursorVisible = false;
                         cursorHidden = true;
                     }
-                    catch (Sys::IO.IOException)
+                    catch (IOException)
                     {
                         // No usable console cursor, so fall back to log lines for the whole run.
                         repaint = false;
@@ -83,8 +82,8 @@ namespace BatteryAnalyzer
                         // A resized buffer or a row that no longer exists switches to log mode for
                         // good. The same pass still prints a compact line, so no refresh is lost.
                         try { DrawInPlace(o, lines, top); }
-                        catch (Sys::IO.IOException) { repaint = false; }
-                        catch (Sys::ArgumentOutOfRangeException) { repaint = false; }
+                        catch (IOException) { repaint = false; }
+                        catch (ArgumentOutOfRangeException) { repaint = false; }
                     }
                     if (!repaint)
                     {
@@ -101,10 +100,10 @@ namespace BatteryAnalyzer
             {
                 // Runs even on an exception. It detaches the handler so repeated runs do not stack
                 // handlers, and restores the cursor only if it was hidden.
-                Sys::Console.CancelKeyPress -= OnCancelKeyPress;
+                Console.CancelKeyPress -= OnCancelKeyPress;
                 if (cursorHidden)
                 {
-                    try { Sys::Console.CursorVisible = true; } catch (Sys::IO.IOException) { }
+                    try { Console.CursorVisible = true; } catch (IOException) { }
                 }
             }
 
@@ -113,7 +112,7 @@ namespace BatteryAnalyzer
             return ExitCodes.Ok;
         }
 
-        private static void OnCancelKeyPress(object sender, Sys::ConsoleCancelEventArgs e)
+        private static void OnCancelKeyPress(object sender, ConsoleCancelEventArgs e)
         {
             e.Cancel = true; // stop the monitor instead of killing the process outright
             stopRequested = true;
@@ -214,8 +213,8 @@ namespace BatteryAnalyzer
         {
             // One column short of the buffer width, so padding plus the newline does not wrap onto
             // an extra row. It is at least 20.
-            int width = Math.Max(20, Sys::Console.BufferWidth - 1);
-            Sys::Console.SetCursorPosition(0, top);
+            int width = Math.Max(20, Console.BufferWidth - 1);
+            Console.SetCursorPosition(0, top);
             foreach (List<Segment> line in lines)
             {
                 int drawn = 0;
