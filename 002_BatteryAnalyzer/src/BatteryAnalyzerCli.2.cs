@@ -1,7 +1,3 @@
-using System.Management;
-using System.Web.Script.Serialization;
-using Sys = global::System;
-
 namespace BatteryAnalyzer
 {
     internal enum ReportProblem
