@@ -44,7 +44,7 @@ namespace BatteryAnalyzer
                 {
                     WriteError(parseError);
                     Console.Error.WriteLine("Run \"" + CliExe + " --help\" to see all options.");
-                    return 2;
+                    return ExitCodes.BadArguments;
                 }
 
                 // JSON mode keeps the console's current encoding. Only text output is switched to
@@ -64,8 +64,8 @@ namespace BatteryAnalyzer
 
                 // Order matters: --help wins over --version, and both win over --watch. Watch mode
                 // returns its own exit code and never reaches report loading, JSON or HTML.
-                if (parsed.Help) { PrintHelp(o); return 0; }
-                if (parsed.Version) { o.Line(Banner); return 0; }
+                if (parsed.Help) { PrintHelp(o); return ExitCodes.Ok; }
+                if (parsed.Version) { o.Line(Banner); return ExitCodes.Ok; }
                 if (parsed.Watch) { return WatchMonitor.Run(parsed.WatchSeconds, o); }
 
                 return Run(parsed, o);
@@ -73,7 +73,7 @@ namespace BatteryAnalyzer
             catch (Exception ex)
             {
                 WriteError("Unexpected error: " + ex.Message);
-                return 4;
+                return ExitCodes.OutputError;
             }
             finally
             {
@@ -145,7 +145,7 @@ namespace BatteryAnalyzer
                     {
                         PrintReportProblem(rx.FriendlyReason, rx.Message, options.Verbose);
                     }
-                    return 3;
+                    return ExitCodes.ReportUnreadable;
                 }
             }
             else
@@ -196,7 +196,7 @@ namespace BatteryAnalyzer
                         PrintReportProblem(reason, "No battery entries in " + data.SourcePath, options.Verbose);
                     }
                 }
-                return 1;
+                return ExitCodes.NoData;
             }
 
             // 2. analyze
@@ -231,11 +231,11 @@ namespace BatteryAnalyzer
                 if (options.HtmlPath != null)
                 {
                     string savedJson;
-                    if (!TryWriteHtml(result, options.HtmlPath, out savedJson)) return 4;
+                    if (!TryWriteHtml(result, options.HtmlPath, out savedJson)) return ExitCodes.OutputError;
                     // The saved path goes to stderr for the same reason: stdout holds only JSON.
                     Console.Error.WriteLine("HTML report saved: " + savedJson);
                 }
-                return 0;
+                return ExitCodes.Ok;
             }
 
             // With --html, the console shows only the banner and summary; the full console report
@@ -245,14 +245,14 @@ namespace BatteryAnalyzer
                 ConsoleRenderer.Banner(o);
                 ConsoleRenderer.Summary(result, o);
                 string saved;
-                if (!TryWriteHtml(result, options.HtmlPath, out saved)) return 4;
+                if (!TryWriteHtml(result, options.HtmlPath, out saved)) return ExitCodes.OutputError;
                 o.Write("HTML report saved: ");
                 o.Line(saved, ConsoleColor.Green);
-                return 0;
+                return ExitCodes.Ok;
             }
 
             ConsoleRenderer.Render(result, o, options.Verbose);
-            return 0;
+            return ExitCodes.Ok;
         }
 
         /// <summary>Writes the HTML report, turning I/O problems into a friendly error.</summary>
