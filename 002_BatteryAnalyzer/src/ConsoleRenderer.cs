@@ -27,7 +27,7 @@ namespace BatteryAnalyzer {
         private const ConsoleColor Dim = ConsoleColor.DarkGray;
 
         public static void Banner(ConsoleOut o) {
-            o.Line("LanmeLio Battery Analyzer 1.0 " + Glyph.EmDash + " https://lanmelio.com", Heading);
+            o.Line(Program.Banner, Heading);
         }
 
         /// <summary>
@@ -268,7 +268,7 @@ namespace BatteryAnalyzer {
                 return;
             }
             KV(o, "Usable energy", Fmt.F("{0}  ({1:0}% of {2} full charge)", Fmt.WattHours(r.UsableWh.Value),
-                92.0, Fmt.Wh(r.FullMWh.Value)));
+                Analyzer.UsableShare * 100, Fmt.Wh(r.FullMWh.Value)));
 
             // The longest estimate gets the full RuntimeBarWidth and the others scale to it.
             double max = r.Runtimes.Max(e => e.Minutes);

@@ -159,8 +159,8 @@ namespace BatteryAnalyzer
                 // The bar is 20 cells. For example, 67% gives 13.4, which rounds to 13 filled and
                 // 7 empty.
                 int filled = (int)Math.Round(pct / 100.0 * 20.0);
-                chargeLine.Add(new Segment(new string('█', filled), barColor));
-                chargeLine.Add(new Segment(new string('░', 20 - filled), ConsoleColor.DarkGray));
+                chargeLine.Add(new Segment(new string(Glyph.Block, filled), barColor));
+                chargeLine.Add(new Segment(new string(Glyph.Shade, 20 - filled), ConsoleColor.DarkGray));
                 chargeLine.Add(new Segment(Fmt.F(" {0}%", pct), barColor));
             }
             else
