@@ -419,9 +419,9 @@ footer a { color: var(--muted); }
 
             // These are viewBox units. The 62 left margin holds the Wh labels and the 70 right
             // margin holds the reference-line labels drawn at x2 + 6.
-            const double w = 760, h = 300, l = 62, rr = 70, top = 18, b = 40;
-            double plotW = w - l - rr, plotH = h - top - b;
-            Func<DateTime, double> X = dt => l + (dt - t0).TotalDays / spanDays * plotW;
+            const double w = 760, h = 300, left = 62, right = 70, top = 18, bottom = 40;
+            double plotW = w - left - right, plotH = h - top - bottom;
+            Func<DateTime, double> X = dt => left + (dt - t0).TotalDays / spanDays * plotW;
             // SVG y grows downward, so hi maps to the top margin and lo to the bottom of the plot.
             Func<double, double> Y = v => top + (hi - v) / (hi - lo) * plotH;
 
@@ -432,15 +432,15 @@ footer a { color: var(--muted); }
             // floating-point addition lands just above it.
             for (double v = lo; v <= hi + step / 2; v += step) {
                 double yy = Y(v);
-                sb.Append("<line x1=\"").Append(N(l)).Append("\" x2=\"").Append(N(w - rr)).Append("\" y1=\"").Append(N(yy)).Append("\" y2=\"").Append(N(yy)).Append("\" stroke=\"#e9ecf3\"/>");
-                sb.Append("<text x=\"").Append(N(l - 8)).Append("\" y=\"").Append(N(yy + 4)).Append("\" text-anchor=\"end\" font-size=\"11\" fill=\"#667085\">").Append(H(Fmt.F("{0:0.#} Wh", v))).Append("</text>");
+                sb.Append("<line x1=\"").Append(N(left)).Append("\" x2=\"").Append(N(w - right)).Append("\" y1=\"").Append(N(yy)).Append("\" y2=\"").Append(N(yy)).Append("\" stroke=\"#e9ecf3\"/>");
+                sb.Append("<text x=\"").Append(N(left - 8)).Append("\" y=\"").Append(N(yy + 4)).Append("\" text-anchor=\"end\" font-size=\"11\" fill=\"#667085\">").Append(H(Fmt.F("{0:0.#} Wh", v))).Append("</text>");
             }
 
             // Reference lines are emitted before the capacity path because SVG paints in document
             // order, so the data line stays on top.
-            RefLine(sb, Y(design), l, w - rr, Grey, "Design");
-            RefLine(sb, Y(design * 0.8), l, w - rr, Amber, "80%");
-            RefLine(sb, Y(design * 0.65), l, w - rr, Red, "65%");
+            RefLine(sb, Y(design), left, w - right, Grey, "Design");
+            RefLine(sb, Y(design * 0.8), left, w - right, Amber, "80%");
+            RefLine(sb, Y(design * 0.65), left, w - right, Red, "65%");
 
             StringBuilder path = new StringBuilder();
             for (int i = 0; i < pts.Count; i++) path.Append(i == 0 ? "M" : " L").Append(N(X(pts[i].Date))).Append(',').Append(N(Y(pts[i].FullMWh / 1000.0)));
