@@ -230,10 +230,10 @@ namespace BatteryAnalyzer
                 Console.Out.WriteLine(JsonReport.Build(result));
                 if (options.HtmlPath != null)
                 {
-                    string savedJson;
-                    if (!TryWriteHtml(result, options.HtmlPath, out savedJson)) return ExitCodes.OutputError;
+                    string saved;
+                    if (!TryWriteHtml(result, options.HtmlPath, out saved)) return ExitCodes.OutputError;
                     // The saved path goes to stderr for the same reason: stdout holds only JSON.
-                    Console.Error.WriteLine("HTML report saved: " + savedJson);
+                    Console.Error.WriteLine("HTML report saved: " + saved);
                 }
                 return ExitCodes.Ok;
             }
