@@ -244,9 +244,9 @@ namespace BatteryAnalyzer.Gui
             // The profile column is at most 150 scaled pixels or 38% of the width, whichever is
             // smaller.
             int profileW = Math.Min(T.S(150), (int)(c.Width * 0.38));
-            int watts = T.S(38);
+            int wattsW = T.S(38);
             int timeW = T.S(84);
-            int barLeft = c.Left + profileW + watts + T.S(8);
+            int barLeft = c.Left + profileW + wattsW + T.S(8);
             // The bar track keeps at least 20 scaled pixels even on narrow cards.
             int barMaxW = Math.Max(T.S(20), c.Right - timeW - T.S(10) - barLeft);
             double maxMinutes = result.Runtimes.Max(e => e.Minutes);
@@ -258,9 +258,9 @@ namespace BatteryAnalyzer.Gui
                 int textY = y + (h - nameSize.Height) / 2 - T.S(2);
                 Ui.TextFit(g, e.Profile, T.Body, Palette.Text, c.Left, textY, profileW - T.S(4));
 
-                string wat = Fmt.F("{0:0} W", e.Watts);
-                Size watSize = Ui.Measure(wat, T.Small);
-                Ui.TextAt(g, wat, T.Small, Palette.Faint, c.Left + profileW + watts - watSize.Width, y + (h - watSize.Height) / 2 - T.S(2));
+                string wattsText = Fmt.F("{0:0} W", e.Watts);
+                Size wattsSize = Ui.Measure(wattsText, T.Small);
+                Ui.TextAt(g, wattsText, T.Small, Palette.Faint, c.Left + profileW + wattsW - wattsSize.Width, y + (h - wattsSize.Height) / 2 - T.S(2));
 
                 float barH = T.F(10);
                 var bg = new RectangleF(barLeft, y + (h - barH) / 2f - T.F(2), barMaxW, barH);
@@ -383,9 +383,9 @@ namespace BatteryAnalyzer.Gui
             DateTime lastDate = last.Date;
 
             // Optionally extend the X axis up to the point where forecast reaches 65%.
-            double designAvail = pts.Max(p => p.DesignMWh) / 1000.0;
-            double maxFull = Math.Max(designAvail, pts.Max(p => p.FullMWh) / 1000.0);
-            double minFull = Math.Min(pts.Min(p => p.FullMWh) / 1000.0, designAvail * 0.8);
+            double design = pts.Max(p => p.DesignMWh) / 1000.0;
+            double maxFull = Math.Max(design, pts.Max(p => p.FullMWh) / 1000.0);
+            double minFull = Math.Min(pts.Min(p => p.FullMWh) / 1000.0, design * 0.8);
             DateTime? projectionEnd = null;
             Projection p65 = result.Trend != null ? result.Trend.To65 : null;
             // The axis is extended only when the 65% date lies after the last point and no more
@@ -401,7 +401,7 @@ namespace BatteryAnalyzer.Gui
                     lastDate = projectionEnd.Value;
                     // Once the axis reaches the 65% date, the value range must also reach 65% of
                     // design so the forecast target is inside the plot.
-                    minFull = Math.Min(minFull, designAvail * 0.65);
+                    minFull = Math.Min(minFull, design * 0.65);
                 }
             }
 
@@ -442,12 +442,12 @@ namespace BatteryAnalyzer.Gui
                 }
 
             // Reference lines: design, 80%, 65%.
-            RefLine(g, plot, Y(designAvail), Palette.Faint, "Design");
-            RefLine(g, plot, Y(designAvail * 0.8), Palette.Amber, "80%");
+            RefLine(g, plot, Y(design), Palette.Faint, "Design");
+            RefLine(g, plot, Y(design * 0.8), Palette.Amber, "80%");
             // The 65% line can fall below lo when the axis was not extended, so it is drawn only
             // when in range.
-            if (designAvail * 0.65 >= lo)
-                RefLine(g, plot, Y(designAvail * 0.65), Palette.Red, "65%");
+            if (design * 0.65 >= lo)
+                RefLine(g, plot, Y(design * 0.65), Palette.Red, "65%");
 
             // Capacities are stored in mWh and plotted in Wh.
             var pointsF = pts.Select(p => new PointF(X(p.Date), Y(p.FullMWh / 1000.0))).ToArray();
@@ -477,7 +477,7 @@ namespace BatteryAnalyzer.Gui
             {
                 // The forecast ends at 65% of design on the extended axis end, where the
                 // projection reaches that level.
-                var target = new PointF(X(projectionEnd.Value), Y(designAvail * 0.65));
+                var target = new PointF(X(projectionEnd.Value), Y(design * 0.65));
                 using (var pen = new Pen(Palette.Green, T.F(2)) { DashPattern = new float[] { 3f, 2.5f } })
                     g.DrawLine(pen, pointsF[pointsF.Length - 1], target);
                 Ui.Dot(g, Color.White, target.X, target.Y, T.F(5));

@@ -62,14 +62,14 @@ namespace BatteryAnalyzer.Gui
 
             // This is the vertical centre of the arc. The percentage sits above it and the status
             // below.
-            float textTop = (float)arc.Top + arc.Height / 2;
+            float centreY = (float)arc.Top + arc.Height / 2;
             float radius = arc.Width / 2;
             string pct = health.HasValue ? Fmt.Pct(health.Value) : "n/a";
             Size bigSize = Ui.Measure(pct, T.Huge);
-            Ui.TextAt(g, pct, T.Huge, Palette.Text, (int)(centreX - bigSize.Width / 2), (int)(textTop - bigSize.Height / 2 - T.F(10)));
-            string status2 = Analyzer.StatusLabel(status);
-            Size labelSize = Ui.Measure(status2, T.BodyBold);
-            Ui.TextAt(g, status2, T.BodyBold, tone, (int)(centreX - labelSize.Width / 2), (int)(textTop + bigSize.Height / 2 - T.F(8)));
+            Ui.TextAt(g, pct, T.Huge, Palette.Text, (int)(centreX - bigSize.Width / 2), (int)(centreY - bigSize.Height / 2 - T.F(10)));
+            string label = Analyzer.StatusLabel(status);
+            Size labelSize = Ui.Measure(label, T.BodyBold);
+            Ui.TextAt(g, label, T.BodyBold, tone, (int)(centreX - labelSize.Width / 2), (int)(centreY + bigSize.Height / 2 - T.F(8)));
 
             // The secondary figure sits along the 45 degree arc so it reads as part of the gauge.
             if (result != null && result.WearPercent.HasValue)
@@ -77,7 +77,7 @@ namespace BatteryAnalyzer.Gui
                 string wear = "Wear " + Fmt.Pct(result.WearPercent.Value);
                 Size wearSize = Ui.Measure(wear, T.Small);
                 Ui.TextAt(g, wear, T.Small, Palette.Muted,
-                    (int)(centreX - wearSize.Width / 2), (int)(textTop + radius * 0.707f + stroke / 2 + T.F(4)));
+                    (int)(centreX - wearSize.Width / 2), (int)(centreY + radius * 0.707f + stroke / 2 + T.F(4)));
             }
         }
     }
@@ -239,8 +239,8 @@ namespace BatteryAnalyzer.Gui
             TickLabel(g, "300", bar, 300, y, 1);
             // The 1000+ label is drawn only if it clears the 800 label by 6 units. Narrow cards
             // drop it.
-            int topEdge = TickLabel(g, "800", bar, 800, y, 1);
-            if (bar.Right - Ui.Measure("1000+", T.Small).Width > topEdge + T.S(6))
+            int right800 = TickLabel(g, "800", bar, 800, y, 1);
+            if (bar.Right - Ui.Measure("1000+", T.Small).Width > right800 + T.S(6))
                 TickLabel(g, "1000+", bar, 1000, y, 2);
 
             y += T.S(26);

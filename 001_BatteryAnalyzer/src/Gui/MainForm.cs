@@ -346,19 +346,19 @@ namespace BatteryAnalyzer.Gui
                     // take the taller of the two heights.
                     int colA = (int)((contentWidth - gap) * 0.43);
                     int colB = contentWidth - gap - colA;
-                    int rest = Math.Max(runtime.MeasureHeight(colA), history.MeasureHeight(colB));
-                    runtime.SetBounds(margin, y, colA, rest);
-                    history.SetBounds(margin + colA + gap, y, colB, rest);
-                    y += rest + gap;
+                    int pairH = Math.Max(runtime.MeasureHeight(colA), history.MeasureHeight(colB));
+                    runtime.SetBounds(margin, y, colA, pairH);
+                    history.SetBounds(margin + colA + gap, y, colB, pairH);
+                    y += pairH + gap;
                 }
                 else
                 {
-                    int hH = runtime.MeasureHeight(contentWidth);
-                    runtime.SetBounds(margin, y, contentWidth, hH);
-                    y += hH + gap;
-                    int tH = history.MeasureHeight(contentWidth);
-                    history.SetBounds(margin, y, contentWidth, tH);
-                    y += tH + gap;
+                    int runH = runtime.MeasureHeight(contentWidth);
+                    runtime.SetBounds(margin, y, contentWidth, runH);
+                    y += runH + gap;
+                    int histH = history.MeasureHeight(contentWidth);
+                    history.SetBounds(margin, y, contentWidth, histH);
+                    y += histH + gap;
                 }
 
                 int recH = recommendation.MeasureHeight(contentWidth);
@@ -749,9 +749,9 @@ namespace BatteryAnalyzer.Gui
                     if (data.ReportTime != null) s += " · " + Fmt.Date(data.ReportTime.Value);
                     return s;
                 default:
-                    string live = result.LaptopModel != null ? result.LaptopModel : "this PC";
-                    if (result.LaptopName != null) live += " (" + result.LaptopName + ")";
-                    return "Live · " + live;
+                    string machine = result.LaptopModel != null ? result.LaptopModel : "this PC";
+                    if (result.LaptopName != null) machine += " (" + result.LaptopName + ")";
+                    return "Live · " + machine;
             }
         }
 

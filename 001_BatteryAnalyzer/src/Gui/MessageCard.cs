@@ -248,8 +248,8 @@ namespace BatteryAnalyzer.Gui {
                 Ui.Stroke(g, Palette.Border, 1, new RectangleF(commandBox.X + 0.5f, commandBox.Y + 0.5f, commandBox.Width - 1, commandBox.Height - 1), T.F(10));
                 // Text starts 16 into the box and stops 8 short of the copy button.
                 int available = copyButton.Left - commandBox.Left - T.S(24);
-                Size ps = Ui.Measure(spec.Command, T.Mono);
-                Ui.TextFit(g, spec.Command, T.Mono, Palette.Text, commandBox.Left + T.S(16), commandBox.Top + (commandBox.Height - ps.Height) / 2, available);
+                Size commandSize = Ui.Measure(spec.Command, T.Mono);
+                Ui.TextFit(g, spec.Command, T.Mono, Palette.Text, commandBox.Left + T.S(16), commandBox.Top + (commandBox.Height - commandSize.Height) / 2, available);
             }
 
             if (expanded && !string.IsNullOrEmpty(spec.Details) && detailsBox.Width > 0) {
