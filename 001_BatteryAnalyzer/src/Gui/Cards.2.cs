@@ -378,9 +378,8 @@ namespace BatteryAnalyzer.Gui
         {
             var plot = default(RectangleF);
             List<HistoryPoint> pts = result.History;
-            HistoryPoint last = pts[pts.Count - 1];
             DateTime firstDate = pts[0].Date;
-            DateTime lastDate = last.Date;
+            DateTime lastDate = pts[pts.Count - 1].Date;
 
             // Optionally extend the X axis up to the point where forecast reaches 65%.
             double design = pts.Max(p => p.DesignMWh) / 1000.0;
@@ -394,8 +393,7 @@ namespace BatteryAnalyzer.Gui
             if (result.Trend != null && result.Trend.Available && p65 != null && p65.Date != null
                 && !p65.AlreadyReached && p65.Date.Value > lastDate)
             {
-                TimeSpan ts = p65.Date.Value - lastDate;
-                if (ts.TotalDays <= 365.25 * 3)
+                if ((p65.Date.Value - lastDate).TotalDays <= 365.25 * 3)
                 {
                     projectionEnd = p65.Date.Value;
                     lastDate = projectionEnd.Value;

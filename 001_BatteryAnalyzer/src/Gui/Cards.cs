@@ -62,7 +62,7 @@ namespace BatteryAnalyzer.Gui
 
             // This is the vertical centre of the arc. The percentage sits above it and the status
             // below.
-            float centreY = (float)arc.Top + arc.Height / 2;
+            float centreY = arc.Top + arc.Height / 2;
             float radius = arc.Width / 2;
             string pct = health.HasValue ? Fmt.Pct(health.Value) : "n/a";
             Size bigSize = Ui.Measure(pct, T.Huge);

@@ -83,11 +83,10 @@ namespace BatteryAnalyzer.Gui {
             copiedTimer.Stop();
             foreach (FlatButton b in actions) {
                 Controls.Remove(b);
-                FlatButton old = b;
                 // Once the handle exists, disposal is queued for a later message, so a button
                 // whose own click led to this call is not disposed inside its handler.
-                if (IsHandleCreated) BeginInvoke((MethodInvoker)delegate { old.Dispose(); });
-                else old.Dispose();
+                if (IsHandleCreated) BeginInvoke((MethodInvoker)delegate { b.Dispose(); });
+                else b.Dispose();
             }
             actions.Clear();
             // Buttons from the spec become children of the card and are disposed on the next Show.
