@@ -103,7 +103,7 @@ namespace BatteryAnalyzer.Gui
 
             Row(g, c, ref y, pLabel, pValue);
 
-            string timeLabel = "Time left"; string timeValue = "—";
+            string timeLabel = "Time left"; string timeValue = Glyph.EmDash;
             // Windows' own estimate is used only when neither a time to empty nor a time to full
             // is known.
             if (live.TimeToEmptyMinutes != null) { timeLabel = "Time to empty"; timeValue = Fmt.Duration(live.TimeToEmptyMinutes.Value); }
@@ -198,7 +198,7 @@ namespace BatteryAnalyzer.Gui
 
                 Ui.TextFit(g, items[i].Key, T.Label, Palette.Muted, x, y, colW - T.S(16));
                 // A missing value is shown as a faint dash.
-                Ui.TextFit(g, items[i].Value ?? "—", T.BodyBold,
+                Ui.TextFit(g, items[i].Value ?? Glyph.EmDash, T.BodyBold,
                     items[i].Value == null ? Palette.Faint : Palette.Text,
                     x, y + T.S(19), colW - T.S(20));
             }
@@ -236,8 +236,8 @@ namespace BatteryAnalyzer.Gui
                 return;
             }
 
-            Ui.TextFit(g, Fmt.F("{0} usable · 92% of {1} full charge",
-                Fmt.WattHours(result.UsableWh.Value), Fmt.Wh(result.FullMWh.Value)),
+            Ui.TextFit(g, Fmt.F("{0} usable · {1:0}% of {2} full charge",
+                Fmt.WattHours(result.UsableWh.Value), Analyzer.UsableShare * 100, Fmt.Wh(result.FullMWh.Value)),
                 T.Small, Palette.Muted, c.Left, c.Top - T.S(6), c.Width);
 
             int y = c.Top + T.S(24);

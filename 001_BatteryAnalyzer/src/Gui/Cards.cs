@@ -191,8 +191,8 @@ namespace BatteryAnalyzer.Gui
 
             if (!result.CycleCount.HasValue)
             {
-                Size dashSize = Ui.Measure("—", T.Big);
-                Ui.TextAt(g, "—", T.Big, Palette.Faint, c.Left, y);
+                Size dashSize = Ui.Measure(Glyph.EmDash, T.Big);
+                Ui.TextAt(g, Glyph.EmDash, T.Big, Palette.Faint, c.Left, y);
                 y += dashSize.Height + T.S(2);
                 Ui.TextFit(g, "Not reported by this battery", T.Body, Palette.Muted, c.Left, y, c.Width);
                 y += T.S(34);

@@ -8,7 +8,7 @@ namespace BatteryAnalyzer.Gui
     // right.
     internal sealed class HeaderBar : Control
     {
-        private const string Title = "LanmeLio Battery Analyzer";
+        private const string Title = BatteryAnalyzer.Program.ProductName;
 
         private readonly FlatButton[] buttons;
         private Theme theme;

@@ -23,7 +23,7 @@ namespace BatteryAnalyzer.Gui
             catch (FileNotFoundException) { }
             catch (PlatformNotSupportedException) { }
             MessageBox.Show(owner, "The web browser could not be opened. Please visit:\n\n" + url,
-                "LanmeLio Battery Analyzer", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                BatteryAnalyzer.Program.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
     }
 }

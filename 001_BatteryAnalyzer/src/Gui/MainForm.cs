@@ -12,7 +12,7 @@ namespace BatteryAnalyzer.Gui
 {
     internal sealed class MainForm : Form
     {
-        private const string SiteUrl = "https://lanmelio.com/?utm_source=analyzer";
+        private const string SiteUrl = BatteryAnalyzer.Program.Website + "/?utm_source=analyzer";
 
         private const int WmDpiChanged = 0x02E0;
         private const uint SwpNoZOrder = 0x0004;
@@ -65,7 +65,7 @@ namespace BatteryAnalyzer.Gui
             this.options = options;
             this.theme = new Theme(96);
 
-            Text = "LanmeLio Battery Analyzer";
+            Text = BatteryAnalyzer.Program.ProductName;
             // Scaling is handled by Theme and ApplyDpi instead of WinForms auto-scaling, so the
             // two never scale the same sizes twice.
             AutoScaleMode = AutoScaleMode.None;
@@ -123,7 +123,7 @@ namespace BatteryAnalyzer.Gui
             moreMenu.Items.Add(dataItem);
             moreMenu.Items.Add(exportItem);
             moreMenu.Items.Add(new ToolStripSeparator());
-            moreMenu.Items.Add(new ToolStripMenuItem("About LanmeLio Battery Analyzer", null, delegate { ShowAbout(); }));
+            moreMenu.Items.Add(new ToolStripMenuItem("About " + BatteryAnalyzer.Program.ProductName, null, delegate { ShowAbout(); }));
 
             header.LiveButton.Click += delegate { Defer(delegate { LoadSource(SourceKind.Live, null); }); };
             header.RefreshButton.Click += delegate { Defer(delegate { LoadSource(kind, reportPath); }); };
@@ -591,7 +591,7 @@ namespace BatteryAnalyzer.Gui
             history.SetData(result);
             recommendation.SetData(result);
             replacement.SetData(result);
-            page.Footer = "LanmeLio Battery Analyzer 1.0 — https://lanmelio.com   ·   analyzed " + Fmt.DateTimeText(result.GeneratedAt);
+            page.Footer = BatteryAnalyzer.Program.Banner + "   ·   analyzed " + Fmt.DateTimeText(result.GeneratedAt);
             header.Subtitle = SourceSubtitle();
             toolTip.SetToolTip(header, DataSummary());
             // The Live button is offered only when something other than this PC's live data is on
@@ -608,7 +608,7 @@ namespace BatteryAnalyzer.Gui
             // The busy view has no footer. Its icon also selects the Loading view, not the Message
             // view.
             page.Footer = spec.Icon == MessageIcon.Busy ? null
-                : "LanmeLio Battery Analyzer 1.0 — https://lanmelio.com";
+                : BatteryAnalyzer.Program.Banner;
             // A null subtitle keeps what LoadSource has already put in the header. A non-null one
             // is also stored so SourceSubtitle can return it later when no result is loaded.
             if (subtitle != null)
@@ -679,11 +679,11 @@ namespace BatteryAnalyzer.Gui
             MessageSpec spec = new MessageSpec
             {
                 Icon = MessageIcon.FileProblem,
-                Heading = "This file isn't a battery report we can read",
+                Heading = ReportException.Headline,
                 Subheading = string.IsNullOrEmpty(path) ? null : Path.GetFileName(path),
                 Body = reason + " To analyze a laptop's battery, create a fresh report on that laptop and open it here.",
                 CommandLabel = "On the laptop, press Win+R, type cmd, and run:",
-                Command = "powercfg /batteryreport /xml /output battery-report.xml"
+                Command = ReportException.CreateCommand
             };
             spec.Actions.Add(MessageButton("Open another file…", ButtonKind.Primary, "\uE8E5", delegate { OpenReport(); }));
             spec.Actions.Add(MessageButton("Show demo", ButtonKind.Secondary, "\uE768", delegate { LoadSource(SourceKind.Demo, null); }));
@@ -709,7 +709,7 @@ namespace BatteryAnalyzer.Gui
         private void AddNextSteps(MessageSpec spec, string openText)
         {
             spec.CommandLabel = "On the laptop, press Win+R, type cmd, run this command, then copy the file to this PC:";
-            spec.Command = "powercfg /batteryreport /xml /output battery-report.xml";
+            spec.Command = ReportException.CreateCommand;
             spec.Actions.Add(MessageButton(openText, ButtonKind.Primary, "\uE8E5", delegate { OpenReport(); }));
             spec.Actions.Add(MessageButton("Show demo", ButtonKind.Secondary, "\uE768", delegate { LoadSource(SourceKind.Demo, null); }));
             spec.Actions.Add(MessageButton("Visit lanmelio.com", ButtonKind.Secondary, "\uE774", delegate { Links.Open(this, SiteUrl); }));
@@ -757,7 +757,7 @@ namespace BatteryAnalyzer.Gui
 
         private string DataSummary()
         {
-            if (result == null) return "LanmeLio Battery Analyzer 1.0 — https://lanmelio.com";
+            if (result == null) return BatteryAnalyzer.Program.Banner;
             BatteryData data = result.Data;
             List<string> lines = new List<string>();
             switch (kind)
@@ -830,7 +830,7 @@ namespace BatteryAnalyzer.Gui
                 try
                 {
                     string path = HtmlReportWriter.Write(result, dlg.FileName);
-                    MessageBox.Show(this, "HTML report saved:\n\n" + path, "LanmeLio Battery Analyzer", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    MessageBox.Show(this, "HTML report saved:\n\n" + path, BatteryAnalyzer.Program.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
                 catch (IOException ex) { failure = ex.Message; }
                 catch (UnauthorizedAccessException ex) { failure = ex.Message; }
@@ -842,7 +842,7 @@ namespace BatteryAnalyzer.Gui
                 if (failure != null)
                 {
                     MessageBox.Show(this, "The HTML report could not be saved to this location. Please choose another folder.",
-                        "LanmeLio Battery Analyzer", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                        BatteryAnalyzer.Program.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
             }
         }
@@ -855,9 +855,9 @@ namespace BatteryAnalyzer.Gui
         private void ShowAbout()
         {
             MessageBox.Show(this,
-                "LanmeLio Battery Analyzer 1.0 — https://lanmelio.com\n\n" +
+                BatteryAnalyzer.Program.Banner + "\n\n" +
                 "Laptop battery health analyzer: capacity, wear, cycles, runtime, trend and replacement batteries from lanmelio.com.\n\n" +
-                "Console version: BatteryAnalyzerCli.exe (--json, --html, --watch).",
+                "Console version: " + BatteryAnalyzer.Program.CliExe + " (--json, --html, --watch).",
                 "About", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 

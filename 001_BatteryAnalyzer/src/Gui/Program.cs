@@ -25,9 +25,9 @@ namespace BatteryAnalyzer.Gui
                 const string hint = "The window takes --demo, --report <file>, --offline and --api-base <url>.";
                 Console.Error.WriteLine("Error: " + error);
                 Console.Error.WriteLine(hint);
-                MessageBox.Show(error + "\n\n" + hint, "LanmeLio Battery Analyzer", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(error + "\n\n" + hint, BatteryAnalyzer.Program.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 // The console program's exit code for bad arguments.
-                Environment.ExitCode = 2;
+                Environment.ExitCode = ExitCodes.BadArguments;
                 return;
             }
             Application.Run(new MainForm(options));
